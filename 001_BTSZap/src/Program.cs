@@ -81,7 +81,7 @@ namespace BTSZap
             Console.WriteLine(Arguments.Current.GetConfigurationDescription());
             if (!Arguments.Current.NoConfirmation)
             {
-                Console.WriteLine(Resources.msgConfirmLaunch);
+                Console.WriteLine(Resources.msgConfirmLaunch, Arguments.Current.ApplicationName);
                 CancelableConfirm();
                 UnInstall();
             }
@@ -239,7 +239,7 @@ namespace BTSZap
             // The backup only happens when a backup file was given. A null path skips it.
             if (Arguments.Current.BackupMSIFile != null)
             {
-                Log.WriteStartInformation(Resources.msgBackup);
+                Log.WriteStartInformation(Resources.msgBackup, Arguments.Current.BackupMSIFile);
                 try
                 {
                     System.Collections.Generic.ICollection<Microsoft.BizTalk.ApplicationDeployment.Resource> resource = new System.Collections.Generic.List<Microsoft.BizTalk.ApplicationDeployment.Resource>();
@@ -300,7 +300,7 @@ namespace BTSZap
                 Log.UnIndent();
                 if (sources.Count == 0)
                 {
-                    Log.WriteInformation(Resources.msgNoAsm);
+                    Log.WriteInformation(Resources.msgNoAsm, Arguments.Current.ApplicationName);
                 }
                 else
                 {
@@ -350,7 +350,7 @@ namespace BTSZap
                             // The first comma-separated field of the display name is the simple
                             // assembly name, used only for the log.
                             string assemblyName = asmsource.Split(new char[] { ',' })[0];
-                            Log.WriteStartInformation(Resources.msgRemoveAsm, assemblyName);
+                            Log.WriteStartInformation(Resources.msgRemoveAsm, assemblyName, server);
 
                             uint startPid;
                             // Runs UG.exe on the remote server through WMI Win32_Process.Create.
