@@ -148,5 +148,16 @@ namespace BTSZap.Tests
             Assert.Contains("Error removing MSI on server", run.Item2);
             Assert.DoesNotContain("Orders", Applications(Path.Combine(folder, "BiztalkMgmtDb.xml")));
         }
+
+        [Fact]
+        public void LanguageFrPrintsTheTextsInFrench()
+        {
+            var run = Programs.BTSZap(Programs.NewFolder(), "Language:FR");
+
+            Assert.Equal(ArgumentError, run.Item1);
+            Assert.Contains("Paramètre obligatoire ApplicationName manquant. Description : Nom de l'application BizTalk à désinstaller", run.Item2);
+            Assert.Contains("Paramètres et valeurs par défaut", run.Item2);
+            Assert.Contains("Code de langue : EN = anglais, FR = français,...", run.Item2);
+        }
     }
 }
