@@ -150,6 +150,22 @@ namespace BTSZap.Tests
         }
 
         [Fact]
+        public void UnGacOfAnApplicationWithoutAssembliesSaysSo()
+        {
+            string folder = Programs.SampleCopy();
+            string database = Path.Combine(folder, "BiztalkMgmtDb.xml");
+            XDocument db = XDocument.Load(database);
+            db.Root.Descendants("Resource").Where(r => ((string)r.Attribute("Type")).EndsWith("Assembly")).Remove();
+            db.Save(database);
+
+            var run = Programs.BTSZap(folder, "ApplicationName:Orders NoConfirmation:true UnGAC:true");
+
+            Assert.Equal(0, run.Item1);
+            Assert.Contains("No assembly found in application Orders. Please check application name", run.Item2);
+            Assert.Empty(Namespace(folder, @"\\SRV1\ROOT\CIMV2").Elements("Win32_Process"));
+        }
+
+        [Fact]
         public void LanguageFrPrintsTheTextsInFrench()
         {
             var run = Programs.BTSZap(Programs.NewFolder(), "Language:FR");
