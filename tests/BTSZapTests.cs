@@ -53,6 +53,8 @@ namespace BTSZap.Tests
         [Theory]
         [InlineData("ApplicationName:Orders Bad", "Unknown argument:Bad")]
         [InlineData("ApplicationName:Orders InfoLevel:abc", "Parameter INFOLEVEL: error parsing value of type Int32 from value \"abc\"")]
+        [InlineData("ApplicationName:Orders infolevel:1 InfoLevel:2", "Unknown argument:InfoLevel:2")]
+        [InlineData("ApplicationName:Orders Language:xx", "Parameter LANGUAGE: error parsing value of type CultureInfo from value \"xx\"")]
         [InlineData("NoConfirmation:true", "Missing required parameter ApplicationName. Description: Name of the BizTalk application to UnInstall")]
         public void ArgumentErrorPrintsItsReasonAndTheUsage(string commandLine, string reason)
         {

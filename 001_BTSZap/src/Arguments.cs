@@ -41,6 +41,13 @@ namespace BTSZap
 				if ( a[0].ToUpper() == "LANGUAGE" ) 
 					SwitchToLanguage(a[1]); // ensure to switch to the right lanugage before
 												// 'loading' all parameters. 
+				// An argument given twice, in any letter case, is an error like an unknown one.
+				if (rc.ContainsKey(a[0].ToUpper()))
+				{
+					Error = true;
+					ErrorReason = string.Format(Properties.Resources.errUnknownArg, p);
+					break;
+				}
 				rc.Add(a[0].ToUpper(), a[1]);
 			}
 			return rc;
@@ -53,9 +60,16 @@ namespace BTSZap
 		/// <param name="p">Specified laguange</param>
 		void SwitchToLanguage(string p)
 		{
-			// An unknown culture name makes the CultureInfo constructor throw
-			// CultureNotFoundException.
-			Properties.Resources.Culture = new CultureInfo(p.ToLower());
+			// An unknown culture name is an argument error; the current language stays.
+			try
+			{
+				Properties.Resources.Culture = new CultureInfo(p.ToLower());
+			}
+			catch (CultureNotFoundException)
+			{
+				Error = true;
+				ErrorReason = string.Format(Properties.Resources.errParseType, "LANGUAGE", typeof(CultureInfo).Name, p);
+			}
 		}
 
 		/// <summary>
