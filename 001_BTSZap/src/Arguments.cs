@@ -36,11 +36,6 @@ namespace BTSZap
                     ErrorReason = string.Format(Properties.Resources.errUnknownArg, p);
                     break;
                 }
-				// The culture is switched while parsing, so the error texts produced later (type
-				// parse and required parameter) come out in the chosen language.
-				if ( a[0].ToUpper() == "LANGUAGE" ) 
-					SwitchToLanguage(a[1]); // ensure to switch to the right lanugage before
-												// 'loading' all parameters. 
 				// An argument given twice, in any letter case, is an error like an unknown one.
 				if (rc.ContainsKey(a[0].ToUpper()))
 				{
@@ -48,6 +43,11 @@ namespace BTSZap
 					ErrorReason = string.Format(Properties.Resources.errUnknownArg, p);
 					break;
 				}
+				// The culture is switched while parsing, so the error texts produced later (type
+				// parse and required parameter) come out in the chosen language.
+				if ( a[0].ToUpper() == "LANGUAGE" ) 
+					SwitchToLanguage(a[1]); // ensure to switch to the right lanugage before
+												// 'loading' all parameters. 
 				rc.Add(a[0].ToUpper(), a[1]);
 			}
 			return rc;
