@@ -147,7 +147,7 @@ namespace BTSZap
             {
                 // Reading the default application's name forces a real connection, so a wrong
                 // server or database fails here rather than later. The value itself is unused.
-                String endpointName = grp.CatalogExplorer.DefaultApplication.Name;
+                String defaultApplicationName = grp.CatalogExplorer.DefaultApplication.Name;
                 catalogExplorer = grp.CatalogExplorer;
                 Log.WriteEndSucess(Resources.msgConnectionOpened);
             }
@@ -242,13 +242,13 @@ namespace BTSZap
                 Log.WriteStartInformation(Resources.msgBackup, Arguments.Current.BackupMSIFile);
                 try
                 {
-                    System.Collections.Generic.ICollection<Microsoft.BizTalk.ApplicationDeployment.Resource> resource = new System.Collections.Generic.List<Microsoft.BizTalk.ApplicationDeployment.Resource>();
+                    System.Collections.Generic.ICollection<Microsoft.BizTalk.ApplicationDeployment.Resource> resources = new System.Collections.Generic.List<Microsoft.BizTalk.ApplicationDeployment.Resource>();
                     foreach (Microsoft.BizTalk.ApplicationDeployment.Resource item in grpApp.ResourceCollection)
                     {
-                        resource.Add(item);
+                        resources.Add(item);
                     }
                     // Exports every resource of the application into one MSI at the given path.
-                    grpApp.Export(Arguments.Current.BackupMSIFile, resource);
+                    grpApp.Export(Arguments.Current.BackupMSIFile, resources);
                     Log.WriteEndSucess(Resources.msgMSIFileCreated, Arguments.Current.BackupMSIFile);
                 }
                 catch (Exception exc)
@@ -473,7 +473,7 @@ namespace BTSZap
                     Error(-205);
                 }
                 bool hasErros = false;
-                bool hasRestarted = false;
+                bool hasUninstalled = false;
                 // Same precondition as in UnGAC: servers is assigned only when GetServers
                 // succeeds.
                 foreach (var server in servers)
@@ -484,7 +484,7 @@ namespace BTSZap
                         if (BiztalkWMIOperations.UninstallMSI(server, Arguments.Current.MSI))
                         {
                             Log.WriteEndSucess(Resources.msgUnisntallMSIServer, server);
-                            hasRestarted = true;
+                            hasUninstalled = true;
                         }
                         else
                         {
@@ -501,11 +501,11 @@ namespace BTSZap
                 }
                 // Counts as a full success only if every server uninstalled. An empty server list
                 // is reported as an error.
-                if (hasRestarted && !hasErros)
+                if (hasUninstalled && !hasErros)
                 {
                     Log.WriteEndSucess(Resources.msgUninstallMSI);
                 }
-                else if (hasRestarted && hasErros)
+                else if (hasUninstalled && hasErros)
                 {
                     Log.WriteEndWarning(Resources.msgPartialUnistallMSI);
                 }
@@ -637,9 +637,9 @@ namespace BTSZap
                 }
                 // Stays 1, meaning failure, unless Uninstall reports 0.
                 uint result = 1;
-                foreach (ManagementObject MSI in objectCollection)
+                foreach (ManagementObject product in objectCollection)
                 {
-                    var returnvalue = MSI.InvokeMethod("Uninstall", new object[0]);
+                    var returnvalue = product.InvokeMethod("Uninstall", new object[0]);
                     result = (uint)returnvalue;
                 }
                 return (result == 0);

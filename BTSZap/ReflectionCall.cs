@@ -4,7 +4,7 @@ using System.Linq;
 namespace BTSZap
 {
     /// <summary>
-    /// Current calls. Used to avoid visual studio from complaining about requiring Biztalk Deployment framework
+    /// Reflection calls. Used to avoid visual studio from complaining about requiring Biztalk Deployment framework
     /// so "casted" as an object and use reflection to access object methods
     /// </summary>
     static class ReflectionCall

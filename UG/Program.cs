@@ -27,9 +27,9 @@ namespace UG
 
         public static bool UnInstallAssembly(string assemblyFullName)
         {
-            IAssemblyCache icd;
+            IAssemblyCache assemblyCache;
 
-            int result = CreateAssemblyCache(out icd, 0);
+            int result = CreateAssemblyCache(out assemblyCache, 0);
 
             // A nonzero HRESULT means no cache object was obtained, so there is nothing to
             // release.
@@ -38,7 +38,7 @@ namespace UG
                 try
                 {
                     uint nDisp;
-                    icd.UninstallAssembly(0, assemblyFullName, System.IntPtr.Zero, out nDisp);
+                    assemblyCache.UninstallAssembly(0, assemblyFullName, System.IntPtr.Zero, out nDisp);
                     // Only disposition 1 counts as removed; any other reported disposition yields
                     // false.
                     return nDisp == 1;
@@ -51,7 +51,7 @@ namespace UG
                 {
                     // Releases the COM reference on every path, including when UninstallAssembly
                     // throws.
-                    Marshal.ReleaseComObject(icd);
+                    Marshal.ReleaseComObject(assemblyCache);
                 }
             }
 
