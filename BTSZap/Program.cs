@@ -242,7 +242,7 @@ namespace BTSZap
                 Log.WriteStartInformation(Resources.msgBackup, Arguments.Current.BackupMSIFile);
                 try
                 {
-                    System.Collections.Generic.ICollection<Microsoft.BizTalk.ApplicationDeployment.Resource> resources = new System.Collections.Generic.List<Microsoft.BizTalk.ApplicationDeployment.Resource>();
+                    ICollection<Microsoft.BizTalk.ApplicationDeployment.Resource> resources = new List<Microsoft.BizTalk.ApplicationDeployment.Resource>();
                     foreach (Microsoft.BizTalk.ApplicationDeployment.Resource item in grpApp.ResourceCollection)
                     {
                         resources.Add(item);
@@ -267,7 +267,6 @@ namespace BTSZap
             {
                 Log.WriteStartInformation(Resources.msgRemovingGAC);
                 StringCollection sources = new StringCollection();
-                List<Microsoft.BizTalk.ApplicationDeployment.Resource> pipelines = new List<Microsoft.BizTalk.ApplicationDeployment.Resource>();
                 Log.Indent();
                 Log.WriteInformation(Resources.msgListAsm);
                 Log.Indent();
@@ -361,7 +360,7 @@ namespace BTSZap
                             uint error = ROOT.CIMV2.Process.Create(String.Format("UG \"{0}\"", asmsource.Replace("\"", "")),null,null,out startPid);
                             if (error == 0)
                             {
-                                Log.WriteEndSucess(Resources.msgAsmRemoved, asmsource.Split(new char[] { ',' })[0], server);
+                                Log.WriteEndSucess(Resources.msgAsmRemoved, assemblyName, server);
                             }
                             else
                             {
@@ -639,8 +638,7 @@ namespace BTSZap
                 uint result = 1;
                 foreach (ManagementObject product in objectCollection)
                 {
-                    var returnvalue = product.InvokeMethod("Uninstall", new object[0]);
-                    result = (uint)returnvalue;
+                    result = (uint)product.InvokeMethod("Uninstall", new object[0]);
                 }
                 return (result == 0);
             }
