@@ -28,21 +28,14 @@ namespace BTSZap
                 // Splits only at the first ':' or '=', so a value may itself contain them:
                 // "BackupMSIFile:C:\b.msi" gives key "BackupMSIFile" and value "C:\b.msi".
                 string[] a=p.Split(new char[] { ':', '=' }, 2);
-                // An argument with no separator marks the run as failed and stops parsing; the
-                // pairs read so far are still returned and applied.
-                if( a.Length != 2 )
+                // An argument with no separator, or one given twice in any letter case, marks the
+                // run as failed and stops parsing; the pairs read so far are still returned and applied.
+                if( a.Length != 2 || rc.ContainsKey(a[0].ToUpper()) )
                 {
                     Error = true;
                     ErrorReason = string.Format(Properties.Resources.errUnknownArg, p);
                     break;
                 }
-				// An argument given twice, in any letter case, is an error like an unknown one.
-				if (rc.ContainsKey(a[0].ToUpper()))
-				{
-					Error = true;
-					ErrorReason = string.Format(Properties.Resources.errUnknownArg, p);
-					break;
-				}
 				// The culture is switched while parsing, so the error texts produced later (type
 				// parse and required parameter) come out in the chosen language.
 				if ( a[0].ToUpper() == "LANGUAGE" ) 
